@@ -102,8 +102,8 @@ namespace OnFoot
 			float time = speed > 0.0001f ? Mathf.Max(0f, -Vector3.Dot(to, relative) / speed) : 0f;
 			if (time > Ahead && to.sqrMagnitude > Near * Near) return Vector3.zero;
 			Vector3 gap = to + relative * time;
-			float c = gap.magnitude;
-			if (c >= Clear) return Vector3.zero;
+			float c = gap.magnitude, clear = Foot.Of(Foot.passRoom, Clear);
+			if (c >= clear) return Vector3.zero;
 			Vector3 goes = going.normalized;
 			Vector3 side = Vector3.Cross(Vector3.up, goes);
 			// Away from the side the walker will pass on; to the side when head on.
@@ -113,7 +113,7 @@ namespace OnFoot
 			float lead = Mathf.Max(time, Back);
 			// The nudge closes the gap over the lead time but is capped at Side m/s. Back as the
 			// smallest lead keeps it from growing too large when contact is imminent.
-			Vector3 give = sideways * (Mathf.Min((Clear - c) / lead, Side) * step);
+			Vector3 give = sideways * (Mathf.Min((clear - c) / lead, Side) * step);
 			// Hold back when walking into a walker who is standing just ahead.
 			float ahead = Vector3.Dot(to, goes);
 			if (ahead > 0f && ahead < 1.5f && Mathf.Abs(across) < Side && walk.sqrMagnitude < 0.25f)
@@ -126,8 +126,8 @@ namespace OnFoot
 		// than a metre from where they first stood.
 		Vector3 Standing(SpaceCenterCrew one, Vector3 at, Vector3 to, Vector3 walk, float step)
 		{
-			float dist = to.magnitude;
-			if (dist >= Room || dist < 0.001f) return Vector3.zero;
+			float dist = to.magnitude, room = Foot.Of(Foot.standRoom, Room);
+			if (dist >= room || dist < 0.001f) return Vector3.zero;
 			Vector3 was;
 			// The first spot where they gave ground is the anchor until they leave the six-metre
 			// range or start walking.
@@ -140,7 +140,7 @@ namespace OnFoot
 				back = (back + side * Mathf.Sign(Vector3.Dot(-to, side)) * Side).normalized;
 			}
 			// At 0.25 m from the walker this is 0.4 × 0.8 × 2 = 0.64 m/s, times the frame step.
-			Vector3 give = back * (Back * step * (Room - dist) / Room * 2f);
+			Vector3 give = back * (Back * step * (room - dist) / room * 2f);
 			Vector3 where = at + give - was;
 			where.y = 0f;
 			// A nudge that would carry them more than a metre from the anchor is refused outright,

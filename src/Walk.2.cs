@@ -89,8 +89,8 @@ namespace OnFoot
             body.radius      = Radius;
             body.height      = Height;
             body.center      = new Vector3(0f, Height / 2f, 0f);
-            body.stepOffset  = Step;
-            body.slopeLimit  = Slope;
+            body.stepOffset  = Foot.Of(Foot.stepUp, Step);
+            body.slopeLimit  = Foot.Of(Foot.slope, Slope);
             body.skinWidth   = 0.03f;
             body.minMoveDistance = 0f; // Under 1 mm a frame the body will not move, so a slow stroll is refused outright
 
@@ -103,6 +103,7 @@ namespace OnFoot
             walk.feetSound.spatialBlend = 0f;
             walk.feetSound.playOnAwake = false;
             walk.feetSound.dopplerLevel = 0f;
+            Hush.Add(walk.feetSound);
 
             walk.heading = facing;
             walk.pitch   = tilt;
@@ -246,7 +247,7 @@ namespace OnFoot
                 rising = -2f;
                 // Launch speed is sqrt(2gh) for a 0.5 m rise: under 9.81 m/s² that is about 3.13
                 // m/s.
-                if (drive.Jump) rising = Mathf.Sqrt(Jump * place.Gravity * 2f);
+                if (drive.Jump) rising = Mathf.Sqrt(Foot.Of(Foot.jump, Jump) * place.Gravity * 2f);
             }
             else
             {
@@ -488,14 +489,14 @@ namespace OnFoot
 
                 // Easing back takes 0.45 s. The walk is finished only once it arrives, so the game
                 // camera is never cut to.
-                float t = Smooth((clock - ending) / EaseOut);
+                float t = Smooth((clock - ending) / Foot.Of(Foot.leaves, EaseOut));
                 place.Look(Vector3.Lerp(leaveEye, fromEye, t), Quaternion.Slerp(leaveLook, fromLook, t), Mathf.Lerp(leaveFov, fromFov, t), 1f - t);
                 if (t >= 1f) Finish(true);
                 return;
             }
 
             // Easing in takes 0.7 s from where the game camera was.
-            float blend = Smooth((clock - began) / Ease);
+            float blend = Smooth((clock - began) / Foot.Of(Foot.comes, Ease));
             if (blend < 1f)
                 place.Look(Vector3.Lerp(fromEye, eye, blend), Quaternion.Slerp(fromLook, look, blend), Mathf.Lerp(fromFov, lens, blend), blend);
             else
