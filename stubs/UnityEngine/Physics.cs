@@ -84,19 +84,20 @@ namespace UnityEngine
             return false;
         }
 
-        /// <summary>The world box: the local box's eight corners through the transform.</summary>
+        /// <summary>The world box: the bounds of the local box's eight corners through the transform
+        /// (its centre, and each half-axis through the transform, summed by size on each world axis).</summary>
         internal virtual bool World(out Box box)
         {
             box = default(Box);
             if (!Local(out Vector3 c, out Vector3 e)) return false;
             Transform t = transform;
-            for (int i = 0; i < 8; i++)
+            Vector3 mid = t.TransformPoint(c), reach = new Vector3(0f, 0f, 0f);
+            for (int a = 0; a < 3; a++)
             {
-                Vector3 p = t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
-                if (i == 0) { box = new Box(p, p); continue; }
-                box.Lo = new Vector3(Math.Min(box.Lo.x, p.x), Math.Min(box.Lo.y, p.y), Math.Min(box.Lo.z, p.z));
-                box.Hi = new Vector3(Math.Max(box.Hi.x, p.x), Math.Max(box.Hi.y, p.y), Math.Max(box.Hi.z, p.z));
+                Vector3 d = t.TransformPoint(Box.Add(c, a, Box.At(e, a))) - mid;
+                reach += new Vector3(Math.Abs(d.x), Math.Abs(d.y), Math.Abs(d.z));
             }
+            box = new Box(mid - reach, mid + reach);
             return true;
         }
     }

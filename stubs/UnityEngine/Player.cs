@@ -79,6 +79,7 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
+            Physics.Reset();
         }
     }
 }
