@@ -20,18 +20,19 @@ static class Example
         Console.WriteLine("== Walking, running and looking about");
         Player.Hold(KeyCode.W);
         Player.Frames(120);
+        for (int i = 0; i < 30; i++) { Player.Mouse(3f, 0.5f); Player.Frame(); }
         Player.Hold(KeyCode.LeftShift);
         Player.Frames(60);
-        Player.Release(KeyCode.W, KeyCode.LeftShift);
-        for (int i = 0; i < 30; i++) { Player.Mouse(3f, 0.5f); Player.Frame(); }
         Host.Instance.Open = true;
         Player.Frame();
         Console.WriteLine("The page: " + Player.Drawn.First(l => l.Contains("Walking.")));
         Host.Instance.Open = false;
+        Player.Release(KeyCode.W, KeyCode.LeftShift);
 
         Console.WriteLine("== Esc");
         Player.Press(KeyCode.Escape);
         Player.Frames(60);
+        Console.WriteLine("The editor's camera is back at " + EditorCamera.Instance.transform.position);
 
         Console.WriteLine("== Back in the space centre: the shelf's \"Drive the crew car\"");
         HighLogic.LoadScene(GameScenes.SPACECENTER);
