@@ -182,8 +182,9 @@ namespace UnityEngine
 
         public static float Angle(Quaternion a, Quaternion b)
         {
+            // As Unity's: a dot within 1e-6 of 1 (float rounding of unit quaternions) is no angle.
             float d = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
-            return (float)Math.Acos(Math.Min(d, 1f)) * 2f * Mathf.Rad2Deg;
+            return d > 1f - 1e-6f ? 0f : (float)Math.Acos(Math.Min(d, 1f)) * 2f * Mathf.Rad2Deg;
         }
     }
 
