@@ -467,7 +467,7 @@ namespace OnFoot
             // The landing dip rings as a damped wave: it halves in about 0.12 s and is dropped
             // after 1.2 s.
             float sag = since < 1.2f ? -dip * Mathf.Exp(-6f * since) * Mathf.Cos(9f * since) : 0f;
-            metres += sag * raise * 2f;
+            metres += sag * raise * 2f * Foot.bob.Value;
 
             // Roll, side to side, less of it on the run
             float roll = Mathf.Sin(stride * 0.5f) * Mathf.Lerp(0.015f, 0.01f, running) * raise * bob;
