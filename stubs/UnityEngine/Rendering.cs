@@ -175,7 +175,8 @@ namespace UnityEngine
 
         private Shader(string name, params string[] props) { this.name = name; properties = new HashSet<string>(props); }
 
-        public bool isSupported { get { return true; } }
+        // Settable here: where the machine's graphics cannot run a shader, the game has it false.
+        public bool isSupported { get; set; } = true;
 
         /// <summary>The game's shaders by name; null for any other.</summary>
         public static Shader Find(string name)
