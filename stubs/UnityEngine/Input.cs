@@ -87,7 +87,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Say(message, LogType.Log);
-        public static void LogError(object message) => Say(message, LogType.Error);
         public static void LogException(Exception exception)
         {
             Console.WriteLine(exception);

@@ -56,7 +56,6 @@ namespace UnityEngine
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal)
@@ -262,8 +261,6 @@ namespace UnityEngine
         public bool Contains(Vector3 p) =>
             p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-        public bool Intersects(Bounds b) =>
-            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 
@@ -275,8 +272,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random luck = new System.Random(1);
-        public static void InitState(int seed) { luck = new System.Random(seed); }
+        static readonly System.Random luck = new System.Random(1);
         public static float value => (float)luck.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : luck.Next(min, max);
         public static float Range(float min, float max) => min + (max - min) * value;

@@ -202,8 +202,6 @@ namespace UnityEngine
         public Vector3 localScale { get => size; set => size = value; }
         public Transform parent { get => above; set => SetParent(value, true); }
         public Transform root => above == null ? this : above.root;
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)

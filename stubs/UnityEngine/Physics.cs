@@ -268,25 +268,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        // Which layer pairs pass through each other; all collide until told otherwise
-        static readonly bool[] ignored = new bool[32 * 32];
+        public static bool queriesHitTriggers => true;
 
-        public static bool queriesHitTriggers { get; set; } = true;
-
-        // As a new process has it (for Player.Reset)
-        internal static void Reset()
-        {
-            Array.Clear(ignored, 0, ignored.Length);
-            queriesHitTriggers = true;
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignored[layer1 * 32 + layer2];
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            ignored[layer1 * 32 + layer2] = ignore;
-            ignored[layer2 * 32 + layer1] = ignore;
-        }
+        // The stand-in game has every layer collide with every other.
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

@@ -79,7 +79,6 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            Physics.Reset();
         }
     }
 }

@@ -147,8 +147,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) { return Read(tris[submesh]); }
-
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = new Bounds(); return; }
