@@ -132,7 +132,7 @@ public static class GamePersistence
 {
     /// <summary>
     /// Writes saves/&lt;folder&gt;/&lt;name&gt;.sfs in the game's folder: GAME with its Mode, its Funds in a
-    /// career, and ROSTER with a KERBAL (name, trait, state) each. Gives the name saved under, or "".
+    /// career, and ROSTER with a KERBAL (name, trait, state) each, over any save of that name.
     /// </summary>
     public static string SaveGame(string saveFileName, string saveFolder, SaveMode saveMode)
     {
@@ -140,10 +140,6 @@ public static class GamePersistence
         if (g == null) return "";
         string folder = Path.Combine(KSPUtil.ApplicationRootPath, "saves", saveFolder);
         Directory.CreateDirectory(folder);
-        string name = saveFileName;
-        for (int n = 1; saveMode == SaveMode.APPEND && File.Exists(Path.Combine(folder, name + ".sfs")); n++)
-            name = saveFileName + " " + n;
-        if (saveMode == SaveMode.ABORT && File.Exists(Path.Combine(folder, name + ".sfs"))) return "";
 
         var root = new ConfigNode();
         ConfigNode game = root.AddNode("GAME");
@@ -158,8 +154,8 @@ public static class GamePersistence
             kerbal.AddValue("trait", k.trait);
             kerbal.AddValue("state", k.rosterStatus.ToString());
         }
-        root.Save(Path.Combine(folder, name + ".sfs"));
-        return name;
+        root.Save(Path.Combine(folder, saveFileName + ".sfs"));
+        return saveFileName;
     }
 }
 

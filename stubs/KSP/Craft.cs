@@ -122,33 +122,18 @@ public static class ShipConstruction
 /// <summary>Keys with in and out tangents, evaluated as Unity's AnimationCurve does.</summary>
 public class FloatCurve
 {
-    struct Key { public float time, value, inTangent, outTangent; public bool smooth; }
+    struct Key { public float time, value, inTangent, outTangent; }
     List<Key> keys = new List<Key>();
-
-    public void Add(float time, float value) { Put(new Key { time = time, value = value, smooth = true }); }
 
     public void Add(float time, float value, float inTangent, float outTangent)
     {
-        Put(new Key { time = time, value = value, inTangent = inTangent, outTangent = outTangent });
-    }
-
-    void Put(Key k)
-    {
+        var k = new Key { time = time, value = value, inTangent = inTangent, outTangent = outTangent };
         keys.RemoveAll(o => o.time == k.time);
         int at = keys.FindIndex(o => o.time > k.time);
         keys.Insert(at < 0 ? keys.Count : at, k);
     }
 
     internal FloatCurve Copy() { return new FloatCurve { keys = new List<Key>(keys) }; }
-
-    // A smooth key's tangent runs between its neighbours; at either end it is flat.
-    float Slope(int i, bool incoming)
-    {
-        Key k = keys[i];
-        if (!k.smooth) return incoming ? k.inTangent : k.outTangent;
-        if (i == 0 || i == keys.Count - 1) return 0f;
-        return (keys[i + 1].value - keys[i - 1].value) / (keys[i + 1].time - keys[i - 1].time);
-    }
 
     public float Evaluate(float time)
     {
@@ -158,7 +143,7 @@ public class FloatCurve
         int i = keys.FindIndex(k => k.time > time) - 1;
         Key a = keys[i], b = keys[i + 1];
         float dt = b.time - a.time, t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-        float m0 = Slope(i, false) * dt, m1 = Slope(i + 1, true) * dt;
+        float m0 = a.outTangent * dt, m1 = b.inTangent * dt;
         return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * m0 + (t3 - t2) * m1 + (-2f * t3 + 3f * t2) * b.value;
     }
 }
