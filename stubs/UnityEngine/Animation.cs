@@ -9,9 +9,8 @@ namespace UnityEngine
 
     public class AnimationClip : Object
     {
-        /// <summary>Settable here, since the stand-in has no curves to measure.</summary>
-        public float length { get; set; } = 1f;
-        public WrapMode wrapMode { get; set; }
+        /// <summary>A second: the stand-in has no curves to measure.</summary>
+        public float length => 1f;
     }
 
     public class AnimationState
@@ -36,8 +35,6 @@ namespace UnityEngine
     public class Animation : Behaviour
     {
         private List<AnimationState> states = new List<AnimationState>();
-        /// <summary>How many times Sample was called.</summary>
-        internal int sampled;
 
         public AnimationState this[string name]
         {
@@ -47,7 +44,7 @@ namespace UnityEngine
         public void AddClip(AnimationClip clip, string newName)
         {
             states.RemoveAll(s => s.name == newName);
-            states.Add(new AnimationState { name = newName, clip = clip, wrapMode = clip.wrapMode });
+            states.Add(new AnimationState { name = newName, clip = clip });
         }
 
         /// <summary>Plays that state alone in its layer, as PlayMode.StopSameLayer does.</summary>
@@ -62,7 +59,8 @@ namespace UnityEngine
             return true;
         }
 
-        public void Sample() { sampled++; }
+        // No bones are moved here.
+        public void Sample() { }
 
         protected internal override void Cloned(Func<Object, Object> map)
         {
