@@ -268,8 +268,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool queriesHitTriggers => true;
-
         // The stand-in game has every layer collide with every other.
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
@@ -317,10 +315,10 @@ namespace UnityEngine
         // The colliders a query sees, with their world boxes
         static IEnumerable<KeyValuePair<Collider, Box>> Seen(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            // UseGlobal as Unity's default has it: triggers are hit.
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
-                if (c.enabled && (triggers || !c.isTrigger) && (mask & (1 << c.gameObject.layer)) != 0
-                    && c.gameObject.activeInHierarchy && c.World(out Box b))
+                if (c.Live && (triggers || !c.isTrigger) && (mask & (1 << c.gameObject.layer)) != 0 && c.World(out Box b))
                     yield return new KeyValuePair<Collider, Box>(c, b);
         }
 

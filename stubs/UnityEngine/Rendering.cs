@@ -382,11 +382,11 @@ namespace UnityEngine
         {
             RenderTexture t = targetTexture;
             if (t == null) return;                      // the screen: nothing is drawn there
-            var seen = new List<Bounds>();
+            var seen = new List<Box>();
             foreach (Renderer r in FindObjectsOfType<Renderer>())
                 if (r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy
                     && (cullingMask & (1 << r.gameObject.layer)) != 0 && r.Shape != null)
-                    seen.Add(r.bounds);
+                { Bounds b = r.bounds; seen.Add(new Box(b.min, b.max)); }
 
             Vector3 eye = transform.position, fwd = transform.forward, right = transform.right, up = transform.up;
             float halfH = orthographic ? orthographicSize : (float)Math.Tan(0.5f * fieldOfView * Mathf.Deg2Rad);
@@ -400,11 +400,10 @@ namespace UnityEngine
                     Vector3 from = orthographic ? eye + right * u + up * v : eye;
                     Vector3 dir = orthographic ? fwd : (fwd + right * u + up * v).normalized;
                     float along = Vector3.Dot(dir, fwd), nearest = float.MaxValue;
-                    foreach (Bounds b in seen)
+                    foreach (Box b in seen)
                     {
-                        float enter;
                         // Faces are seen from outside only: a box the ray starts in is not drawn.
-                        if (!Enters(b, from, dir, out enter)) continue;
+                        if (!b.Ray(from, dir, float.MaxValue, out float enter, out _)) continue;
                         float z = enter * along;
                         if (z >= near && z <= far && z < nearest) nearest = z;
                     }
@@ -412,26 +411,6 @@ namespace UnityEngine
                     if (nearest < float.MaxValue) t.pixels[at] = depth ? Encode(nearest / far) : new Color32(255, 255, 255, 255);
                     else if (clear) t.pixels[at] = back;
                 }
-        }
-
-        /// <summary>Where a ray enters a box, if it does from outside.</summary>
-        private static bool Enters(Bounds b, Vector3 o, Vector3 d, out float enter)
-        {
-            float tmin = float.MinValue, tmax = float.MaxValue;
-            Vector3 lo = b.min, hi = b.max;
-            bool through = Slab(o.x, d.x, lo.x, hi.x, ref tmin, ref tmax) && Slab(o.y, d.y, lo.y, hi.y, ref tmin, ref tmax)
-                        && Slab(o.z, d.z, lo.z, hi.z, ref tmin, ref tmax);
-            enter = tmin;
-            return through && tmin <= tmax && tmin > 0f;
-        }
-
-        private static bool Slab(float o, float d, float lo, float hi, ref float tmin, ref float tmax)
-        {
-            if (Math.Abs(d) < 1e-9f) return o >= lo && o <= hi;
-            float t1 = (lo - o) / d, t2 = (hi - o) / d;
-            tmin = Math.Max(tmin, Math.Min(t1, t2));
-            tmax = Math.Min(tmax, Math.Max(t1, t2));
-            return true;
         }
 
         /// <summary>Unity's depth-normals texel: depth in blue (high byte) and alpha (low byte).</summary>
