@@ -302,7 +302,7 @@ namespace OnFoot
             // goes while the walker keeps its heading.
             tr.rotation = UnityEngine.Quaternion.AngleAxis(turned, up) * facing;
             // His eyes over the feet.
-            tr.position = feet - facing * new UnityEngine.Vector3(eyeAhead.x * k, 0f, eyeAhead.y * k);
+            tr.position = feet - tr.rotation * new UnityEngine.Vector3(eyeAhead.x * k, 0f, eyeAhead.y * k);
             // The head is put right in Late, once the animation has moved it this frame.
             pendingHead = true;
 

@@ -455,8 +455,9 @@ namespace OnFoot
 			Vector3 f = lookWas * Vector3.forward;
 			heading = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
 			pitch = 0f;
-			if (atDoor && Door(out feet, out heading))
+			if (atDoor && Door(out feet, out float toward))
 			{
+				heading = toward;
 				atDoor = false;
 				return true;
 			}

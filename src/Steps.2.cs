@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 
-namespace OnFoot
+namespace OnFoot.Older
 {
     /// <summary>
     /// The sound of walking: footsteps made here out of filtered noise, a few
