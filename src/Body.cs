@@ -187,13 +187,13 @@ namespace OnFoot
                 string about = "a body copied from " + pattern.name + " (eyes " + eyeAt.ToString("F2")
                              + " m up at its own size, " + covered + " pieces not drawn; drawn: "
                              + string.Join(", ", seen.ToArray()) + ")";
-                Keystone.Kit.Log("On Foot", about);
+                Keystone.Kit.Log(Foot.Name, about);
                 return new Body(copy, head, moves, eyeAt, eyeAhead, headAt, about);
             }
             catch (Exception e)
             {
                 Why = "the body could not be made: " + e.Message;
-                Keystone.Kit.Log("On Foot", Why);
+                Keystone.Kit.Log(Foot.Name, Why);
                 // The copy may already be under the walker, out of the holder, so it is destroyed
                 // on its own as well.
                 if (copy != null) UnityEngine.Object.Destroy(copy);

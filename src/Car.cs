@@ -139,7 +139,7 @@ namespace OnFoot
             }
             // The game's flag, or the default one where it has none.
             string flag = HighLogic.CurrentGame.flagURL;
-            Keystone.Kit.Log("On Foot", "the crew car goes out to the " + site);
+            Keystone.Kit.Log(Foot.Name, "the crew car goes out to the " + site);
             FlightDriver.StartWithNewLaunch(CraftPath,
                 string.IsNullOrEmpty(flag) ? "Squad/Flags/default" : flag,
                 site, crew);

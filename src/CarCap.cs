@@ -74,7 +74,7 @@ namespace OnFoot
 				m.torqueCurve = cap > 0f ? Capped(stock[m], cap / scale) : stock[m];
 			}
 			if (applied != cap)
-				Keystone.Kit.Log("On Foot", "the crew car's top speed: "
+				Keystone.Kit.Log(Foot.Name, "the crew car's top speed: "
 					+ (cap > 0f ? (cap * 3.6f).ToString("F0") + " km/h" : "the wheels' own")
 					+ " (" + motors.Count + " wheel motors)");
 			applied = cap;

@@ -176,7 +176,7 @@ namespace OnFoot
                         // The car's own top speed.
                         v.rootPart.gameObject.AddComponent<CarCap>();
                     }
-                    catch (System.Exception ex) { Keystone.Kit.Log("On Foot", "could not set the crew car's top speed: " + ex); }
+                    catch (System.Exception ex) { Keystone.Kit.Log(Foot.Name, "could not set the crew car's top speed: " + ex); }
                 Tug tug = v.rootPart.GetComponent<Tug>();
                 // A car that already has a tug is left with it, unless the tug is no longer
                 // wanted.
@@ -186,7 +186,7 @@ namespace OnFoot
                 // otherwise the same car is tried again in half a second.
                 if (wanted && CarFrame.Is(v) && TugModel.Ready(out why))
                     try { v.rootPart.gameObject.AddComponent<Tug>(); }
-                    catch (System.Exception e) { Keystone.Kit.Log("On Foot", "could not dress the crew car: " + e); }
+                    catch (System.Exception e) { Keystone.Kit.Log(Foot.Name, "could not dress the crew car: " + e); }
             }
         }
     }

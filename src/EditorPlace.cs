@@ -189,7 +189,7 @@ namespace OnFoot
 		private static void Try(string what, System.Action step)
 		{
 			try { step(); }
-			catch (System.Exception ex) { Keystone.Kit.Log("On Foot", "putting back " + what + ": " + ex.Message); }
+			catch (System.Exception ex) { Keystone.Kit.Log(Foot.Name, "putting back " + what + ": " + ex.Message); }
 		}
 
 		public override void Look(Vector3 at, Quaternion facing, float fieldOfView, float walking)
@@ -415,7 +415,7 @@ namespace OnFoot
 				catch (System.Exception ex)
 				{
 					walls = "the walls could not be found (" + ex.Message + ")";
-					Keystone.Kit.Log("On Foot", walls + ": " + ex);
+					Keystone.Kit.Log(Foot.Name, walls + ": " + ex);
 				}
 			}
 
@@ -435,7 +435,7 @@ namespace OnFoot
 			AddCrew();
 
 			madeMs = (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
-			Keystone.Kit.Log("On Foot", About);
+			Keystone.Kit.Log(Foot.Name, About);
 		}
 
 		/// <summary>
@@ -579,7 +579,7 @@ namespace OnFoot
 						if (pass == 1 || !Physics.SphereCast(feet + Vector3.up * 0.6f, 0.3f, -into, out hh, 7f, Solid, QueryTriggerInteraction.Ignore))
 						{
 							heading = Mathf.Atan2(-into.x, -into.z) * Mathf.Rad2Deg;
-							Keystone.Kit.Log("On Foot", "walked in by the doorway " + (best * 360f / 360f).ToString("F0") + "° wide, "
+							Keystone.Kit.Log(Foot.Name, "walked in by the doorway " + (best * 360f / 360f).ToString("F0") + "° wide, "
 								+ beyond.ToString("F1") + " m from the middle; standing " + lift.ToString("F1") + " m outside it, looking " + heading.ToString("F0") + "°");
 							return true;
 						}

@@ -118,7 +118,7 @@ public static class Shell
             }
         }
         string said = "walls " + how + ": " + segments + " slabs, " + (gaps * Cell).ToString("F0") + " m of doorway";
-        Keystone.Kit.Log("On Foot", said);
+        Keystone.Kit.Log(Foot.Name, said);
         return said;
     }
 

@@ -68,7 +68,7 @@ namespace OnFoot
 			// it has stood still.
 			Pose();
 			Hide();
-			Keystone.Kit.Log("On Foot", "the crew car '" + vessel.vesselName + "' is drawn as a baggage tug");
+			Keystone.Kit.Log(Foot.Name, "the crew car '" + vessel.vesselName + "' is drawn as a baggage tug");
 		}
 
 		void Build()

@@ -54,7 +54,7 @@ namespace OnFoot
             catch (Exception e)
             {
                 failed = why = "the crew car's body could not be read: " + e.Message;
-                Kit.Log("On Foot", failed + "\n" + e);
+                Kit.Log(Foot.Name, failed + "\n" + e);
                 pieces = null; return false;
             }
         }
@@ -196,7 +196,7 @@ namespace OnFoot
             var drawn = 0;
             // The tyre piece is counted four times, once per wheel.
             foreach (Piece p in built.Values) drawn += p.Triangles * (p.Name == "tyre" ? 4 : 1);
-            Kit.Log("On Foot", "the crew car's body read in "
+            Kit.Log(Foot.Name, "the crew car's body read in "
                 + ((Time.realtimeSinceStartup - t0) * 1000f).ToString("F0") + " ms: " + drawn
                 + " triangles drawn for a car, pictures " + colour.width + ", "
                 + tyre.width + " and " + tread.width + " across");
@@ -231,7 +231,7 @@ namespace OnFoot
             img.Apply(true, false);
             // A texture that will not compress is left uncompressed and logged, not failed.
             try { img.Compress(true); }
-            catch (Exception e) { Kit.Log("On Foot", "could not squeeze " + file + ": " + e.Message); }
+            catch (Exception e) { Kit.Log(Foot.Name, "could not squeeze " + file + ": " + e.Message); }
             // The second Apply releases the CPU copy, so the pixels cannot be read back later.
             img.Apply(false, true);
             return img;

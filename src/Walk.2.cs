@@ -116,7 +116,7 @@ namespace OnFoot
 
             walk.own = Body.Make(go.transform);
 
-            Kit.Log("On Foot", "set off at " + at.ToString("F2") + " facing " + facing.ToString("F0") + "°, the body on layer " + go.layer + "; " + place.About);
+            Kit.Log(Foot.Name, "set off at " + at.ToString("F2") + " facing " + facing.ToString("F0") + "°, the body on layer " + go.layer + "; " + place.About);
             return walk;
         }
 
@@ -154,7 +154,7 @@ namespace OnFoot
             }
 
             finished = true; // First, so ending the place cannot send us round again
-            try { place?.End(); } catch (Exception e) { Kit.Log("On Foot", "putting things back: " + e); }
+            try { place?.End(); } catch (Exception e) { Kit.Log(Foot.Name, "putting things back: " + e); }
             if (Foot.Current == this) Foot.Current = null;
             // Unity's comparison also treats a destroyed object as null, so this is skipped during
             // OnDestroy's own call.
