@@ -23,31 +23,29 @@ namespace OnFoot
         private const string Standing = "idle";
         private const float MostTurn = 70f;
 
-        // BODY
-        private readonly UnityEngine.GameObject copy;
-        private readonly UnityEngine.Transform head;
-        private readonly UnityEngine.Animation moves;
-        private readonly UnityEngine.AnimationState walking;
-        private readonly UnityEngine.AnimationState running;
-        private readonly UnityEngine.AnimationState standing;
+        private readonly GameObject copy;
+        private readonly Transform head;
+        private readonly Animation moves;
+        private readonly AnimationState walking;
+        private readonly AnimationState running;
+        private readonly AnimationState standing;
 
         /// <summary>How high his eyes are above his root, at his own size.</summary>
         private readonly float eyeAt;
         /// <summary>His eyes, as x sideways and y forward, in his own space.</summary>
-        private readonly UnityEngine.Vector2 eyeAhead;
+        private readonly Vector2 eyeAhead;
         /// <summary>The joint the head turns on, in his own space.</summary>
-        private readonly UnityEngine.Vector3 headAt;
+        private readonly Vector3 headAt;
         /// <summary>How far he has come round, from his heading.</summary>
         private float turned;
         /// <summary>What he is, in words, for the log.</summary>
         public readonly string About;
         private bool pendingHead;
-        private UnityEngine.Vector3 upNow = UnityEngine.Vector3.up;
+        private Vector3 upNow = Vector3.up;
         private float scaleNow = 1f;
 
-        // CREATION
-        private Body(UnityEngine.GameObject copy, UnityEngine.Transform head, UnityEngine.Animation moves,
-                     float eyeAt, UnityEngine.Vector2 eyeAhead, UnityEngine.Vector3 headAt, string about)
+        private Body(GameObject copy, Transform head, Animation moves,
+                     float eyeAt, Vector2 eyeAhead, Vector3 headAt, string about)
         {
             this.copy = copy;
             this.head = head;
@@ -55,15 +53,15 @@ namespace OnFoot
             this.eyeAt = eyeAt;
             this.eyeAhead = eyeAhead;
             this.headAt = headAt;
-            this.About = about;
+            About = about;
             walking = moves[Walking];
             running = moves[Running];
             standing = moves[Standing];
-            foreach (UnityEngine.AnimationState state in new UnityEngine.AnimationState[]
+            foreach (AnimationState state in new AnimationState[]
                      { walking, running, standing })
             {
                 if (state == null) continue;
-                state.wrapMode = UnityEngine.WrapMode.Loop;
+                state.wrapMode = WrapMode.Loop;
                 state.layer = 0;
                 state.enabled = true;
                 state.weight = 0f;
@@ -80,7 +78,7 @@ namespace OnFoot
         /// why, when there is no such kerbal in the scene, or his body could not be
         /// taken apart.
         /// </summary>
-        public static Body Make(UnityEngine.Transform walker)
+        public static Body Make(Transform walker)
         {
             // Why is emptied first, so that a body made now leaves nothing of an earlier failure
             // behind.
@@ -93,9 +91,9 @@ namespace OnFoot
             }
             // The copy is made inside a parent that is switched off, so that nothing of
             // it switches on before it has been taken apart and put on the walker.
-            UnityEngine.GameObject holder = new UnityEngine.GameObject("On Foot: body (being made)");
+            GameObject holder = new GameObject("On Foot: body (being made)");
             holder.SetActive(false);
-            UnityEngine.GameObject copy = null;
+            GameObject copy = null;
             try
             {
                 // The copy keeps its own transforms under the switched-off holder, so none of its
@@ -106,20 +104,20 @@ namespace OnFoot
                 // then all but his rigidbody, then whatever is left of the rest.
                 for (int pass = 0; pass < 3; pass++)
                 {
-                    foreach (UnityEngine.Component part in copy.GetComponentsInChildren<UnityEngine.Component>(true))
+                    foreach (Component part in copy.GetComponentsInChildren<Component>(true))
                     {
                         // Transforms, renderers, mesh filters and the animation are never taken
                         // off: they are all the body needs to be drawn and to walk.
-                        if (part == null || part is UnityEngine.Transform || part is UnityEngine.Renderer
-                            || part is UnityEngine.MeshFilter || part is UnityEngine.Animation)
+                        if (part == null || part is Transform || part is Renderer
+                            || part is MeshFilter || part is Animation)
                             continue;
-                        if ((pass == 0 && part is UnityEngine.MonoBehaviour)
-                            || (pass == 1 && !(part is UnityEngine.Rigidbody))
+                        if ((pass == 0 && part is MonoBehaviour)
+                            || (pass == 1 && !(part is Rigidbody))
                             || pass == 2)
                             UnityEngine.Object.DestroyImmediate(part);
                     }
                 }
-                UnityEngine.Animation moves = copy.GetComponent<UnityEngine.Animation>();
+                Animation moves = copy.GetComponent<Animation>();
                 if (moves == null || moves[Walking] == null)
                 {
                     Why = "the crew's model has no walk of its own";
@@ -128,11 +126,11 @@ namespace OnFoot
                     UnityEngine.Object.Destroy(holder);
                     return null;
                 }
-                UnityEngine.Transform head = Find(copy.transform, "bn_headPivot_a01");
+                Transform head = Find(copy.transform, "bn_headPivot_a01");
                 // The eyes, for the height he is at, found by their names among his bones,
                 // or his head's second pivot where there are none.
-                UnityEngine.Transform eyeL = Find(copy.transform, "jntDrv_l_eye01") ?? Find(copy.transform, "bn_headPivot_b01");
-                UnityEngine.Transform eyeR = Find(copy.transform, "jntDrv_r_eye01") ?? eyeL;
+                Transform eyeL = Find(copy.transform, "jntDrv_l_eye01") ?? Find(copy.transform, "bn_headPivot_b01");
+                Transform eyeR = Find(copy.transform, "jntDrv_r_eye01") ?? eyeL;
                 if (head == null || eyeL == null)
                 {
                     Why = "the crew's model has no head where a kerbal's is";
@@ -141,9 +139,9 @@ namespace OnFoot
                 }
                 // His hands, and everything hung from his head, are not drawn.
                 int covered = 0;
-                foreach (UnityEngine.SkinnedMeshRenderer cloth in copy.GetComponentsInChildren<UnityEngine.SkinnedMeshRenderer>(true))
+                foreach (SkinnedMeshRenderer cloth in copy.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 {
-                    UnityEngine.Transform root = cloth.rootBone;
+                    Transform root = cloth.rootBone;
                     // A skinned mesh bound to one bone or none, whose root bone has "wrist" in its
                     // name, is taken for a hand.
                     bool isHands = root != null && cloth.bones != null && cloth.bones.Length <= 1 && root.name.Contains("wrist");
@@ -153,17 +151,17 @@ namespace OnFoot
                     covered++;
                 }
                 // Every piece of him takes shadows and draws its own motion.
-                foreach (UnityEngine.Renderer drawn in copy.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                foreach (Renderer drawn in copy.GetComponentsInChildren<Renderer>(true))
                 {
                     drawn.receiveShadows = true;
-                    drawn.motionVectorGenerationMode = UnityEngine.MotionVectorGenerationMode.Object;
+                    drawn.motionVectorGenerationMode = MotionVectorGenerationMode.Object;
                 }
                 // He is put under the walker, at its own origin, and his idle is sampled
                 // there to measure where his eyes and head are.
                 copy.transform.SetParent(walker, false);
-                copy.transform.localPosition = UnityEngine.Vector3.zero;
-                copy.transform.localRotation = UnityEngine.Quaternion.identity;
-                copy.transform.localScale = UnityEngine.Vector3.one;
+                copy.transform.localPosition = Vector3.zero;
+                copy.transform.localRotation = Quaternion.identity;
+                copy.transform.localScale = Vector3.one;
                 // The holder is empty now that the copy has been moved to the walker, so it can go
                 // before the copy is switched on.
                 UnityEngine.Object.Destroy(holder);
@@ -172,17 +170,17 @@ namespace OnFoot
                 // Sampling puts the bones in the idle pose at once, so the eyes and head are
                 // measured where they stand, not where the prefab left them.
                 moves.Sample();
-                UnityEngine.Vector3 eyes = 0.5f * (copy.transform.InverseTransformPoint(eyeL.position)
-                                                 + copy.transform.InverseTransformPoint(eyeR.position));
+                Vector3 eyes = 0.5f * (copy.transform.InverseTransformPoint(eyeL.position)
+                                     + copy.transform.InverseTransformPoint(eyeR.position));
                 // The eye height is kept at 0.2 m or more, because Pose divides by it; with eyes
                 // at 0.6 m and 1.2 m asked for, he is scaled by 2.
                 float eyeAt = Math.Max(0.2f, eyes.y);
                 // Only the sideways and forward offsets are kept, since Pose puts them back under
                 // the feet; the height is handled by the scale.
-                UnityEngine.Vector2 eyeAhead = new UnityEngine.Vector2(eyes.x, eyes.z);
-                UnityEngine.Vector3 headAt = copy.transform.InverseTransformPoint(head.position);
+                Vector2 eyeAhead = new Vector2(eyes.x, eyes.z);
+                Vector3 headAt = copy.transform.InverseTransformPoint(head.position);
                 List<string> seen = new List<string>();
-                foreach (UnityEngine.Renderer drawn in copy.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                foreach (Renderer drawn in copy.GetComponentsInChildren<Renderer>(true))
                     if (drawn.enabled) seen.Add(drawn.name);
                 string about = "a body copied from " + pattern.name + " (eyes " + eyeAt.ToString("F2")
                              + " m up at its own size, " + covered + " pieces not drawn; drawn: "
@@ -208,37 +206,37 @@ namespace OnFoot
         /// </summary>
         private static SpaceCenterCrew Pick()
         {
-            SpaceCenterCrew spare = null;
+            SpaceCenterCrew chosen = null;
             // Rank 2 is a kerbal whose name or parent's name does not mention a Scientist, rank 1
             // is one whose does; the first one found at the best rank is kept.
             int rank = -1;
-            foreach (SpaceCenterCrew f in UnityEngine.Object.FindObjectsOfType<SpaceCenterCrew>())
+            foreach (SpaceCenterCrew kerbal in UnityEngine.Object.FindObjectsOfType<SpaceCenterCrew>())
             {
-                if (f == null) continue;
-                UnityEngine.Animation moves = f.GetComponent<UnityEngine.Animation>();
+                if (kerbal == null) continue;
+                Animation moves = kerbal.GetComponent<Animation>();
                 if (moves == null || moves[Walking] == null) continue;
-                string where = f.transform.parent != null ? f.transform.parent.name + "/" + f.name : f.name;
-                int have = where.IndexOf("Scientist", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 2;
+                string where = kerbal.transform.parent != null ? kerbal.transform.parent.name + "/" + kerbal.name : kerbal.name;
+                int hisRank = where.IndexOf("Scientist", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 2;
                 // A later kerbal replaces the chosen one only when his rank is strictly higher, so
                 // ties keep the earliest.
-                if (have <= rank) continue;
-                spare = f;
-                rank = have;
+                if (hisRank <= rank) continue;
+                chosen = kerbal;
+                rank = hisRank;
             }
-            return spare;
+            return chosen;
         }
 
         /// <summary>
         /// The bone with this name, or nothing.
         /// </summary>
-        private static UnityEngine.Transform Find(UnityEngine.Transform t, string name)
+        private static Transform Find(Transform t, string name)
         {
             // The search is depth first and returns the first bone with a matching name, looking
             // at this transform before its children.
             if (t.name == name) return t;
-            foreach (UnityEngine.Transform child in t)
+            foreach (Transform child in t)
             {
-                UnityEngine.Transform found = Find(child, name);
+                Transform found = Find(child, name);
                 if (found != null) return found;
             }
             return null;
@@ -259,8 +257,8 @@ namespace OnFoot
         /// <param name="climbing">Whether he is on a ladder, where he is hidden.</param>
         /// <param name="eyes">How high his eyes are to be.</param>
         /// <param name="dt">The time since the last pose.</param>
-        public void Pose(UnityEngine.Vector3 feet, UnityEngine.Vector3 up, float heading,
-                         UnityEngine.Vector3 going, float stride, float walkingNow, float runningNow, bool grounded, bool climbing, float eyes, float dt)
+        public void Pose(Vector3 feet, Vector3 up, float heading,
+                         Vector3 going, float stride, float walkingNow, float runningNow, bool grounded, bool climbing, float eyes, float dt)
         {
             if (copy == null) return;
             // When the body option has never been set, he is shown.
@@ -268,8 +266,8 @@ namespace OnFoot
             if (copy.activeSelf != wanted) copy.SetActive(wanted);
             if (!wanted) return;
 
-            UnityEngine.Quaternion facing = UnityEngine.Quaternion.AngleAxis(heading, up);
-            UnityEngine.Vector3 ahead = facing * UnityEngine.Vector3.forward;
+            Quaternion facing = Quaternion.AngleAxis(heading, up);
+            Vector3 ahead = facing * Vector3.forward;
             // How far round from his heading he is going, held to MostTurn either way,
             // and eased towards at a fixed pace.
             float would = 0f;
@@ -278,7 +276,7 @@ namespace OnFoot
             // heading.
             if (going.magnitude > 0.15f)
             {
-                float round = UnityEngine.Vector3.SignedAngle(ahead, going, up);
+                float round = Vector3.SignedAngle(ahead, going, up);
                 // Going near backwards, he turns the other way and walks backwards.
                 if (Math.Abs(round) > 110f)
                 {
@@ -291,42 +289,42 @@ namespace OnFoot
             }
             // This eases by a fraction of 1 - e^(-8·dt) each frame: about 12.5% of the gap at 60
             // frames a second, whatever the frame rate.
-            turned = Mathf.LerpAngle(turned, would, 1f - UnityEngine.Mathf.Exp(-8f * dt));
+            turned = Mathf.LerpAngle(turned, would, 1f - Mathf.Exp(-8f * dt));
             // He is brought to the size that puts his eyes at the height asked for.
             float k = Mathf.Clamp(eyes / eyeAt, 0.5f, 4.0f);
-            this.scaleNow = k;
-            this.upNow = up;
-            UnityEngine.Transform tr = copy.transform;
-            tr.localScale = UnityEngine.Vector3.one * k;
+            scaleNow = k;
+            upNow = up;
+            Transform tr = copy.transform;
+            tr.localScale = Vector3.one * k;
             // The turn is put on top of the heading about the same up, so he leans into the way he
             // goes while the walker keeps its heading.
-            tr.rotation = UnityEngine.Quaternion.AngleAxis(turned, up) * facing;
+            tr.rotation = Quaternion.AngleAxis(turned, up) * facing;
             // His eyes over the feet.
-            tr.position = feet - tr.rotation * new UnityEngine.Vector3(eyeAhead.x * k, 0f, eyeAhead.y * k);
+            tr.position = feet - tr.rotation * new Vector3(eyeAhead.x * k, 0f, eyeAhead.y * k);
             // The head is put right in Late, once the animation has moved it this frame.
             pendingHead = true;
 
             // The walks are played at the point of his stride, and weighed by how much
             // he walks, runs and stands.
-            float phase = stride / (2 * UnityEngine.Mathf.PI);
+            float phase = stride / (2 * Mathf.PI);
             // Only the fraction of the turn is kept: a stride of 3π gives a phase of 0.5.
-            phase -= UnityEngine.Mathf.Floor(phase);
+            phase -= Mathf.Floor(phase);
             // Walked backwards it is played backwards.
             if (backwards) phase = 1f - phase;
             // Off the ground he is kept at least partly walking.
-            float walked   = grounded ? UnityEngine.Mathf.Clamp01(walkingNow) : UnityEngine.Mathf.Max(UnityEngine.Mathf.Clamp01(walkingNow), 0.6f);
-            float hurried  = UnityEngine.Mathf.Clamp01(runningNow);
+            float walked   = grounded ? Mathf.Clamp01(walkingNow) : Mathf.Max(Mathf.Clamp01(walkingNow), 0.6f);
+            float hurried  = Mathf.Clamp01(runningNow);
             float strolling = walked * (1f - hurried);
             float jogging = running != null ? walked * hurried : 0f;
-            float standnow = 1f - walked;
+            float standingNow = 1f - walked;
             // With no run of his own, his walk takes all of the walking.
             if (running == null) strolling = walked;
             // The weights are always divided by their sum, and the floor keeps that from being
             // zero; the three weights together come to one.
-            float total = Mathf.Max(0.0001f, strolling + jogging + standnow);
+            float total = Mathf.Max(0.0001f, strolling + jogging + standingNow);
             if (walking != null) { walking.weight = strolling / total; walking.normalizedTime = phase; }
             if (running != null) { running.weight = jogging / total; running.normalizedTime = phase; }
-            if (standing != null) standing.weight = standnow / total;
+            if (standing != null) standing.weight = standingNow / total;
         }
 
         /// <summary>
@@ -339,16 +337,16 @@ namespace OnFoot
             // he is.
             if (!pendingHead || head == null) return;
             pendingHead = false;
-            UnityEngine.Transform tr = copy.transform;
-            UnityEngine.Vector3 joint = tr.position + tr.rotation * (headAt * scaleNow);
-            UnityEngine.Vector3 move = head.position - joint;
+            Transform tr = copy.transform;
+            Vector3 joint = tr.position + tr.rotation * (headAt * scaleNow);
+            Vector3 move = head.position - joint;
             // Only the part of the move across the up is taken away, so his height stays the one
             // Pose gave him.
-            move -= upNow * UnityEngine.Vector3.Dot(move, upNow);
+            move -= upNow * Vector3.Dot(move, upNow);
             tr.position -= move;
             // The head is shrunk, not switched off, so the bones and anything that follows them
             // stay where they are.
-            head.localScale = UnityEngine.Vector3.one * 0.001f;
+            head.localScale = Vector3.one * 0.001f;
         }
 
         /// <summary>
