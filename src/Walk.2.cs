@@ -108,8 +108,8 @@ namespace OnFoot
             walk.heading = facing;
             walk.pitch   = tilt;
             walk.began   = 0f;
-            // Mouse look waits Radius seconds, 0.25, before it starts.
-            walk.settled = Radius;
+            // Mouse look waits a quarter second before it starts.
+            walk.settled = 0.25f;
             place.Was(out walk.fromEye, out walk.fromLook, out walk.fromFov);
             walk.lastFeet = at;
             walk.lowest = at.y - 250f;
@@ -288,11 +288,11 @@ namespace OnFoot
             lastFeet = feet;
 
             float ground = along.magnitude;
-            float pace2 = drive.Run ? 0.95f : 0.55f;
-            // Each pace2 metres over the ground adds π to the stride, so a footfall sounds every
+            float footstep = drive.Run ? 0.95f : 0.55f;
+            // Each footstep's length over the ground adds π to the stride, so a footfall sounds every
             // 0.55 m walking and every 0.95 m running. Only horizontal travel counts; the 0.5 mm
             // floor ignores jitter against walls.
-            if (grounded && ground > 0.0005f) stride += (ground / pace2) * Mathf.PI;
+            if (grounded && ground > 0.0005f) stride += (ground / footstep) * Mathf.PI;
 
             // This counts whole half-turns of the stride, so it changes exactly once per footfall.
             int footfall = Mathf.FloorToInt(stride / Mathf.PI);
@@ -302,7 +302,7 @@ namespace OnFoot
                 if (grounded)
                 {
                     // The floor under the feet is looked up again at most every quarter second
-                    if (clock - floorLooked > Radius)
+                    if (clock - floorLooked > 0.25f)
                     {
                         floorNow = Steps.Under(feet, up, place.Solid);
                         floorLooked = clock;
@@ -320,7 +320,7 @@ namespace OnFoot
             own?.Pose(feet, up, heading, going, stride, bobbing, running, grounded, climbing: false, Foot.eye.Value, dt);
 
             // Put back at a starting point if the body falls far below where it set off
-            if (feet.y < lowest && place.Start(out Vector3 again, out float gotFacing, out float gotTilt))
+            if (feet.y < lowest && place.Start(out Vector3 again, out _, out _))
             {
                 // The controller is switched off for the jump back. While it is enabled it can
                 // keep its own idea of position and undo the transform write.
@@ -387,7 +387,7 @@ namespace OnFoot
             float at = Vector3.Dot(here, up);
 
             // Going down and already at the bottom: nothing is there to hold us on, so we step off
-            float vertical = drive.Along * (drive.Run ? 1.2f : Ease);
+            float vertical = drive.Along * (drive.Run ? 1.2f : 0.7f);
             if (vertical < 0f && at <= bottom + 0.05f) { ladder = null; return false; }
 
             // Held a fixed distance from the rail, nudged in or out toward it
@@ -418,10 +418,10 @@ namespace OnFoot
             // A rung sounds every so often as the body passes it
             float risen = Vector3.Dot(body.transform.position - here, up);
             climbed += Mathf.Abs(risen);
-            // A rung sounds every Step metres, 0.30, climbed in either direction.
-            if (climbed >= Step)
+            // A rung sounds every 0.3 m climbed, in either direction.
+            if (climbed >= 0.3f)
             {
-                climbed -= Step;
+                climbed -= 0.3f;
                 Steps.Play(feetSound, Steps.Floor.Grating, false, 0f);
             }
 
@@ -461,7 +461,7 @@ namespace OnFoot
             float bounce = -Mathf.Cos(2f * Mathf.PI * gait) * 0.045f * 0.5f;
             // The running curve is shifted by 0.3 of a stride, so its low point comes just after
             // the foot lands.
-            float trough = -Mathf.Cos(2f * Mathf.PI * (gait - Step)) * 0.04f;
+            float trough = -Mathf.Cos(2f * Mathf.PI * (gait - 0.3f)) * 0.04f;
             float metres = Mathf.Lerp(bounce, trough, running) * raise * bob;
             float since = clock - dipAt;
             // The landing dip rings as a damped wave: it halves in about 0.12 s and is dropped
@@ -556,13 +556,12 @@ namespace OnFoot
                      + Key(GameSettings.EVA_Run) + " to run     " + Key(GameSettings.EVA_Jump) + " to jump     "
                      + Foot.KeyName + " or Esc to stop";
 
-            string hint = keys;
             var r = new Rect(0f, Screen.height * 0.9f, Screen.width, 30f);
             Color prev = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.6f * shown);
-            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), hint, words);
+            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), keys, words);
             GUI.color = new Color(1f, 1f, 1f, 0.85f * shown);
-            GUI.Label(r, hint, words);
+            GUI.Label(r, keys, words);
             GUI.color = prev;
         }
     }
