@@ -73,12 +73,12 @@ public static class Shell
         // shell, its inner face at the wall's own surface.
         void Slab(Seen at, int from, int to)
         {
-            float nearest = 0;
+            float sum = 0;
             int counted = 0;
-            for (int c = from; c <= to; c++) { nearest += at.Far[c]; counted++; }
+            for (int c = from; c <= to; c++) { sum += at.Far[c]; counted++; }
             // A run holds only columns with a distance, and from is never past to, so counted is
             // at least 1.
-            float run = nearest / counted;
+            float run = sum / counted;
             float cells = at.Far.Length;
             // Column edges along the wall, measured from its centre. With Wide 10 over 40 columns,
             // columns 4 to 7 give a = -4 and b = -3.
@@ -87,7 +87,7 @@ public static class Shell
             GameObject wall = new GameObject("On Foot: wall") { layer = layer };
             wall.transform.SetParent(parent, false);
             // Pushed out by half of Thick, so the slab's inner face lies at the measured distance.
-            wall.transform.position = new Vector3(middle.x, 0, middle.z) + at.Side * (run + 0.3f)
+            wall.transform.position = new Vector3(middle.x, 0, middle.z) + at.Side * (run + 0.5f * Thick)
                                     + at.Across * (0.5f * (a + b));
             // Facing Side turns the box's x axis along Across, which is what size relies on below.
             wall.transform.rotation = Quaternion.LookRotation(at.Side, Vector3.up);
@@ -102,15 +102,14 @@ public static class Shell
         foreach (Seen s in seen)
         {
             int n = s.Far.Length;
-            var Wall = s.Far;
             int run = -1;
             // Going one step past the last column closes a run that reaches the edge of the image.
             for (int c = 0; c <= n; c++)
             {
                 // A step is measured against the run's first column, not the previous one.
-                bool whole = c < n && Wall[c] < float.MaxValue;
+                bool whole = c < n && s.Far[c] < float.MaxValue;
                 // One wall and a step in its distance are two walls.
-                if (whole && run >= 0 && Mathf.Abs(Wall[c] - Wall[run]) > 0.75f) { Slab(s, run, c - 1); run = -1; }
+                if (whole && run >= 0 && Mathf.Abs(s.Far[c] - s.Far[run]) > 0.75f) { Slab(s, run, c - 1); run = -1; }
                 if (whole && run < 0) run = c;
                 if (!whole && run >= 0) { Slab(s, run, c - 1); run = -1; }
                 // Only real empty columns count, not the extra step past the end.
@@ -134,11 +133,11 @@ public static class Shell
     }
 
     /// <summary>How much of everything scanned came back as something.</summary>
-    private static float Share(List<Seen> Looked)
+    private static float Share(List<Seen> looked)
     {
         // With no columns at all the share is 0, which the caller takes as a failed scan.
         int all = 0, drawn = 0;
-        foreach (Seen s in Looked) foreach (float r in s.Far) { all++; if (r < float.MaxValue) drawn++; }
+        foreach (Seen s in looked) foreach (float r in s.Far) { all++; if (r < float.MaxValue) drawn++; }
         return all > 0 ? (float)drawn / all : 0f;
     }
 
@@ -221,26 +220,26 @@ public static class Shell
 
                     // ReadPixels reads the active target, and the previous one is put back
                     // afterwards.
-                    RenderTexture Was = RenderTexture.active;
+                    RenderTexture was = RenderTexture.active;
                     RenderTexture.active = target;
                     read.ReadPixels(new Rect(0, 0, cells, rows), 0, 0, false);
-                    RenderTexture.active = Was;
+                    RenderTexture.active = was;
 
-                    Color32[] pixel = read.GetPixels32();
-                    float[] Wall = new float[cells];
+                    Color32[] pixels = read.GetPixels32();
+                    float[] wall = new float[cells];
                     for (int c = 0; c < cells; c++)
                     {
                         float nearest = float.MaxValue;
                         for (int r = 0; r < rows; r++)
                         {
                             // The nearest value over all rows is the closest surface in the band.
-                            Color32 b = pixel[r * cells + c];
+                            Color32 pixel = pixels[r * cells + c];
                             float at;
                             if (measure)
                             {
                                 // Depth as the depth-normals image keeps it,
                                 // in blue and alpha; near 1 is background.
-                                float depth = b.b / 255f + b.a / 255f / 255f;
+                                float depth = pixel.b / 255f + pixel.a / 255f / 255f;
                                 // The blue background decodes to 1 + 1/255, above this cut.
                                 if (depth >= 0.985f) continue;
                                 // Depth is a fraction of the far plane, so 0.5 with far 9 is 4.5
@@ -250,16 +249,16 @@ public static class Shell
                             else
                             {
                                 // Anything drawn at all is taken as wall.
-                                if (b.r + b.g + b.b < 6) continue;
+                                if (pixel.r + pixel.g + pixel.b < 6) continue;
                                 // Far less the 3 m margin is the bounds' own side.
                                 at = far - 3;
                             }
                             if (at < nearest) nearest = at;
                         }
                         // Nothing in this column of a wall is wall: a doorway.
-                        Wall[c] = nearest;
+                        wall[c] = nearest;
                     }
-                    seen.Add(new Seen { Side = side, Across = across, Wide = wide, Far = Wall });
+                    seen.Add(new Seen { Side = side, Across = across, Wide = wide, Far = wall });
                 }
                 finally
                 {
