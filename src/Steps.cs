@@ -137,12 +137,12 @@ internal static class Steps
     {
         if (recorded == null)
         {
-            recorded = new List<string>[3];
-            for (int k = 0; k < 3; k++) recorded[k] = new List<string>();
+            recorded = new List<string>[Kinds.Length];
+            for (int k = 0; k < Kinds.Length; k++) recorded[k] = new List<string>();
             landings = new List<string>();
             foreach (string name in Keystone.Sounds.Names(Belongs))
             {
-                for (int k = 0; k < 3; k++)
+                for (int k = 0; k < Kinds.Length; k++)
                     if (name.StartsWith(Kinds[k])) recorded[k].Add(name);
                 if (name.StartsWith("land-")) landings.Add(name);
                 // The empty callback only starts each read; clips are fetched later through Ready.
@@ -163,11 +163,11 @@ internal static class Steps
     /// <summary>Four takes of each of the three kinds.</summary>
     private static void Make()
     {
-        clips = new AudioClip[3][];
+        clips = new AudioClip[Kinds.Length][];
         // A fixed seed makes the kit the same every session. The takes draw from it in turn, Hard,
         // Grating, then Soft, so reordering changes them all.
         System.Random luck = new System.Random(5150);
-        for (int k = 0; k < 3; k++)
+        for (int k = 0; k < Kinds.Length; k++)
         {
             clips[k] = new AudioClip[Takes];
             for (int i = 0; i < Takes; i++) clips[k][i] = One((Floor)k, luck);
