@@ -304,7 +304,7 @@ namespace OnFoot
 
 			// Each drawn piece of the building gets a collider of its own; what cannot be read is left to
 			// the shell.
-			List<Renderer> readable = new List<Renderer>();
+			List<Renderer> shellPieces = new List<Renderer>();
 			Bounds interior = new Bounds();
 			bool haveInterior = false;
 			MeshFilter[] fs = Object.FindObjectsOfType<MeshFilter>();
@@ -355,7 +355,7 @@ namespace OnFoot
 					// Large unreadable pieces (over 15 by 15 by 8 m) and batched ones go to the
 					// shell, which builds walls from their bounds; small unreadable ones are only
 					// counted.
-					if (sz.x > 15f && sz.z > 15f && sz.y > 8f || r.isPartOfStaticBatch) readable.Add(r);
+					if (sz.x > 15f && sz.z > 15f && sz.y > 8f || r.isPartOfStaticBatch) shellPieces.Add(r);
 					else unreadable++;
 					continue;
 				}
@@ -402,15 +402,15 @@ namespace OnFoot
 			building = interior;
 
 			walls = "";
-			hasShell = readable.Count > 0;
+			hasShell = shellPieces.Count > 0;
 			if (hasShell)
 			{
-				shellRoom = readable[0].bounds;
-				foreach (Renderer r in readable) shellRoom.Encapsulate(r.bounds);
+				shellRoom = shellPieces[0].bounds;
+				foreach (Renderer r in shellPieces) shellRoom.Encapsulate(r.bounds);
 
 				try
 				{
-					walls = Shell.Walls(readable, floor, solid.transform, BuildingLayer, made);
+					walls = Shell.Walls(shellPieces, floor, solid.transform, BuildingLayer, made);
 				}
 				catch (System.Exception ex)
 				{
@@ -573,13 +573,12 @@ namespace OnFoot
 						if (!Ground(from, out feet) || !Fits(feet)) continue;
 
 						// On the first pass, only where nothing stands between you and the way in.
-						RaycastHit hh;
 						// The second pass takes any place that fits, even with something in the
 						// way back in.
-						if (pass == 1 || !Physics.SphereCast(feet + Vector3.up * 0.6f, 0.3f, -into, out hh, 7f, Solid, QueryTriggerInteraction.Ignore))
+						if (pass == 1 || !Physics.SphereCast(feet + Vector3.up * 0.6f, 0.3f, -into, out _, 7f, Solid, QueryTriggerInteraction.Ignore))
 						{
 							heading = Mathf.Atan2(-into.x, -into.z) * Mathf.Rad2Deg;
-							Keystone.Kit.Log(Foot.Name, "walked in by the doorway " + (best * 360f / 360f).ToString("F0") + "° wide, "
+							Keystone.Kit.Log(Foot.Name, "walked in by the doorway " + best.ToString("F0") + "° wide, "
 								+ beyond.ToString("F1") + " m from the middle; standing " + lift.ToString("F1") + " m outside it, looking " + heading.ToString("F0") + "°");
 							return true;
 						}
@@ -629,12 +628,11 @@ namespace OnFoot
 		/// <summary>Whether a small capsule standing on the feet is free of anything solid.</summary>
 		private bool Fits(Vector3 feet)
 		{
-			float radius = 0.25f, height = 1f;
 			// The capsule's bottom sits 5 cm above the feet, so the ground it stands on does not
 			// count as in the way.
-			Vector3 bottom = feet + Vector3.up * (radius + 0.05f);
-			Vector3 top = feet + Vector3.up * (height - radius);
-			return !Physics.CheckCapsule(bottom, top, radius, Solid, QueryTriggerInteraction.Ignore);
+			Vector3 bottom = feet + Vector3.up * (Walk.Radius + 0.05f);
+			Vector3 top = feet + Vector3.up * (Walk.Height - Walk.Radius);
+			return !Physics.CheckCapsule(bottom, top, Walk.Radius, Solid, QueryTriggerInteraction.Ignore);
 		}
 
 		#endregion
