@@ -68,9 +68,7 @@ namespace OnFoot
 
 				// How fast they moved since the last frame. Anything over five metres a second
 				// is a jump, not a walk, and counts as standing.
-				Vector3 going;
-				Vector3 recorded;
-				going = was.TryGetValue(one, out recorded) ? (at - recorded) / step : Vector3.zero;
+				Vector3 going = was.TryGetValue(one, out Vector3 recorded) ? (at - recorded) / step : Vector3.zero;
 				going.y = 0f;
 				// 25 is five squared.
 				if (going.sqrMagnitude > 25f) going = Vector3.zero;
@@ -102,8 +100,8 @@ namespace OnFoot
 			float time = speed > 0.0001f ? Mathf.Max(0f, -Vector3.Dot(to, relative) / speed) : 0f;
 			if (time > Ahead && to.sqrMagnitude > Near * Near) return Vector3.zero;
 			Vector3 gap = to + relative * time;
-			float c = gap.magnitude, clear = Foot.Of(Foot.passRoom, Clear);
-			if (c >= clear) return Vector3.zero;
+			float closest = gap.magnitude, clear = Foot.Of(Foot.passRoom, Clear);
+			if (closest >= clear) return Vector3.zero;
 			Vector3 goes = going.normalized;
 			Vector3 side = Vector3.Cross(Vector3.up, goes);
 			// Away from the side the walker will pass on; to the side when head on.
@@ -113,10 +111,10 @@ namespace OnFoot
 			float lead = Mathf.Max(time, Back);
 			// The nudge closes the gap over the lead time but is capped at Side m/s. Back as the
 			// smallest lead keeps it from growing too large when contact is imminent.
-			Vector3 give = sideways * (Mathf.Min((clear - c) / lead, Side) * step);
+			Vector3 give = sideways * (Mathf.Min((clear - closest) / lead, Side) * step);
 			// Hold back when walking into a walker who is standing just ahead.
 			float ahead = Vector3.Dot(to, goes);
-			if (ahead > 0f && ahead < 1.5f && Mathf.Abs(across) < Side && walk.sqrMagnitude < 0.25f)
+			if (ahead > 0f && ahead < 1.5f && Mathf.Abs(across) < 0.6f && walk.sqrMagnitude < 0.25f)
 				give -= goes * (going.magnitude * step * Mathf.Clamp01(1.6f - ahead));
 			return give;
 		}
@@ -128,20 +126,19 @@ namespace OnFoot
 		{
 			float dist = to.magnitude, room = Foot.Of(Foot.standRoom, Room);
 			if (dist >= room || dist < 0.001f) return Vector3.zero;
-			Vector3 was;
 			// The first spot where they gave ground is the anchor until they leave the six-metre
 			// range or start walking.
-			if (!stoodAt.TryGetValue(one, out was)) { was = at; stoodAt[one] = was; }
+			if (!stoodAt.TryGetValue(one, out Vector3 anchor)) { anchor = at; stoodAt[one] = anchor; }
 			Vector3 back = -to / dist;
 			if (walk.sqrMagnitude > 0.04f)
 			{
 				// Towards the side of the walker's path they already stand on.
 				Vector3 side = Vector3.Cross(Vector3.up, walk.normalized);
-				back = (back + side * Mathf.Sign(Vector3.Dot(-to, side)) * Side).normalized;
+				back = (back + side * Mathf.Sign(Vector3.Dot(-to, side)) * 0.6f).normalized;
 			}
 			// At 0.25 m from the walker this is 0.4 × 0.8 × 2 = 0.64 m/s, times the frame step.
-			Vector3 give = back * (Back * step * (room - dist) / room * 2f);
-			Vector3 where = at + give - was;
+			Vector3 give = back * (0.4f * step * (room - dist) / room * 2f);
+			Vector3 where = at + give - anchor;
 			where.y = 0f;
 			// A nudge that would carry them more than a metre from the anchor is refused outright,
 			// not shortened.
