@@ -56,8 +56,7 @@ namespace OnFoot
                 if (career && ResearchAndDevelopment.Instance != null
                     && !ResearchAndDevelopment.PartModelPurchased(avail))
                     return "Not researched yet: " + avail.title + ".";
-                float dry, fuel, oxy, mono;
-                cost += ShipConstruction.GetPartCostsAndMass(part, avail, out dry, out fuel, out oxy, out mono);
+                cost += ShipConstruction.GetPartCostsAndMass(part, avail, out _, out _, out _, out _);
             }
             if (HighLogic.CurrentGame.Mode == Game.Modes.CAREER && Funding.Instance != null
                 && Funding.Instance.Funds < cost)
@@ -94,8 +93,7 @@ namespace OnFoot
                     // Parts the game does not know cost nothing here; WhyNot has already refused a
                     // car with one.
                     if (avail == null) continue;
-                    float dry, fuel, oxy, mono;
-                    cost += ShipConstruction.GetPartCostsAndMass(part, avail, out dry, out fuel, out oxy, out mono);
+                    cost += ShipConstruction.GetPartCostsAndMass(part, avail, out _, out _, out _, out _);
                 }
                 Funding.Instance.AddFunds(-cost, TransactionReasons.VesselRollout);
             }
