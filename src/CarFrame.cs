@@ -181,10 +181,9 @@ namespace OnFoot
                 // A car that already has a tug is left with it, unless the tug is no longer
                 // wanted.
                 if (tug != null) { if (!wanted) Destroy(tug); continue; }
-                string why;
                 // A tug is added only to a crew car, and only when the tug's model is ready;
                 // otherwise the same car is tried again in half a second.
-                if (wanted && CarFrame.Is(v) && TugModel.Ready(out why))
+                if (wanted && CarFrame.Is(v) && TugModel.Ready(out _))
                     try { v.rootPart.gameObject.AddComponent<Tug>(); }
                     catch (System.Exception e) { Keystone.Kit.Log(Foot.Name, "could not dress the crew car: " + e); }
             }

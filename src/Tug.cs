@@ -135,22 +135,22 @@ namespace OnFoot
 				float bestReach = float.MinValue;
 				for (int p = 0; p < frame.Pivots.Count; p++)
 				{
-					Vector3 l = frame.Local(frame.Pivots[p].position);
+					Vector3 local = frame.Local(frame.Pivots[p].position);
 					// Dot product with the corner's direction in x and z, so a pivot at the front
 					// right scores highest for slot 1.
-					float reach = l.x * places[i].x + l.z * places[i].z;
+					float reach = local.x * places[i].x + local.z * places[i].z;
 					if (reach > bestReach) { bestReach = reach; best = p; }
 				}
 				follows[i] = best;
 
 				// The pivot's own axis nearest the car's right is its axle; the next one is a spoke.
-				Transform w = frame.Pivots[best];
+				Transform pivot = frame.Pivots[best];
 				Vector3[] axes = { Vector3.right, Vector3.up, Vector3.forward };
 				int axleAxis = 0;
 				float axleAlign = 0f;
 				for (int a = 0; a < 3; a++)
 				{
-					float along = Vector3.Dot(w.TransformDirection(axes[a]), frame.Right);
+					float along = Vector3.Dot(pivot.TransformDirection(axes[a]), frame.Right);
 					if (Mathf.Abs(along) > Mathf.Abs(axleAlign)) { axleAlign = along; axleAxis = a; }
 				}
 				// The sign makes every stored axle point towards the car's right, whichever way
@@ -221,7 +221,7 @@ namespace OnFoot
 			foreach (Part p in vessel.parts)
 			{
 				if (p == null || p.partInfo == null || p.isKerbalEVA()) continue;
-				if (p.partInfo.name == "smallCargoContainer") continue;
+				if (p.partInfo.name == CarFrame.Crate) continue;
 				foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
 				{
 					if (r == null || r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer) continue;
@@ -346,12 +346,11 @@ namespace OnFoot
 
 		void Set(string lamp, Color colour)
 		{
-			int m;
-			if (!bodyPiece.Lamps.TryGetValue(lamp, out m)) return;
+			if (!bodyPiece.Lamps.TryGetValue(lamp, out int submesh)) return;
 			glow.Clear();
 			glow.SetColor("_EmissiveColor", colour);
-			// m is the submesh index; only that material's emission is changed.
-			bodyRenderer.SetPropertyBlock(glow, m);
+			// Only that submesh's material has its emission changed.
+			bodyRenderer.SetPropertyBlock(glow, submesh);
 		}
 
 		void OnDestroy()
