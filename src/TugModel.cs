@@ -110,9 +110,9 @@ namespace OnFoot
                                     new Color(.6f, .6f, .62f), .35f),
             };
 
-            byte[] glb  = File.ReadAllBytes(Path.Combine(Folder, "tug.mesh"));
+            byte[] file = File.ReadAllBytes(Path.Combine(Folder, "tug.mesh"));
             var   built = new Dictionary<string, Piece>();
-            using (var r = new BinaryReader(new MemoryStream(glb))) // little-endian, and the reader says so
+            using (var r = new BinaryReader(new MemoryStream(file))) // little-endian, and the reader says so
             {
                 // The file starts with an 8-byte ASCII tag; anything else stops the load before
                 // the counts are read.
@@ -156,10 +156,10 @@ namespace OnFoot
                     p.Materials = new Material[parts];
                     for (int k = 0; k < parts; k++)
                     {
-                        string name = Text(r);
-                        int    m    = checked((int)r.ReadUInt32());
-                        var    tri  = new int[m];
-                        for (int i = 0; i < m; i++)
+                        string name    = Text(r);
+                        int    indices = checked((int)r.ReadUInt32());
+                        var    tri     = new int[indices];
+                        for (int i = 0; i < indices; i++)
                         {
                             tri[i] = checked((int)r.ReadUInt32());
                             // An index past the vertex count would fail in SetTriangles, so it is
@@ -168,7 +168,7 @@ namespace OnFoot
                         }
                         // Bounds are skipped per submesh and worked out once after all are set.
                         mesh.SetTriangles(tri, k, false);
-                        p.Triangles += m / 3;
+                        p.Triangles += indices / 3;
                         // An unknown surface name falls back to paint.
                         if (!mat.TryGetValue(name, out Material surface)) surface = mat["paint"];
                         p.Materials[k] = surface;
