@@ -338,7 +338,7 @@ namespace OnFoot
             {
                 // Read only as a bool; the first building found with the flag set is the one
                 // taken.
-                if (building != null && hoverField.GetValue(building) is bool && (bool)hoverField.GetValue(building))
+                if (building != null && hoverField.GetValue(building) is bool hovered && hovered)
                     return building;
             }
             return null;
