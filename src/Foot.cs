@@ -239,10 +239,9 @@ namespace OnFoot
             // the editor is there, and after a beat, in through its door.
             if (Foot.WalkIn && HighLogic.LoadedSceneIsEditor)
             {
-                string why;
                 // Make is asked only whether the editor is ready; its reason for not being ready
                 // is not shown, as it is only waited on.
-                if (EditorPlace.Make(out why) != null && Time.unscaledTime > walkInAfter)
+                if (EditorPlace.Make(out _) != null && Time.unscaledTime > walkInAfter)
                 {
                     // Cleared before Begin, so a walk in that fails is not tried again every
                     // frame.
