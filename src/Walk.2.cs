@@ -11,6 +11,7 @@ namespace OnFoot
         public const float Height = 1.0f;
 
         const float Step = 0.30f;
+        const float Rung = 0.30f;
 
         const float Slope = 50f;
 
@@ -418,10 +419,10 @@ namespace OnFoot
             // A rung sounds every so often as the body passes it
             float risen = Vector3.Dot(body.transform.position - here, up);
             climbed += Mathf.Abs(risen);
-            // A rung sounds every 0.3 m climbed, in either direction.
-            if (climbed >= 0.3f)
+            // A rung sounds every Rung metres climbed, in either direction.
+            if (climbed >= Rung)
             {
-                climbed -= 0.3f;
+                climbed -= Rung;
                 Steps.Play(feetSound, Steps.Floor.Grating, false, 0f);
             }
 
